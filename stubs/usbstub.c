@@ -13,12 +13,8 @@
 #include <unistd.h>
 #include <xcb/xcb.h>
 
-#if defined(__i386__)
-#define WINAPI __attribute__((stdcall))
-#else
-#define WINAPI
-#endif
-#define EXPORT __attribute__((visibility("default"))) WINAPI
+/* Mono calls these with the platform's own C convention (its Winapi is cdecl off Windows). */
+#define EXPORT __attribute__((visibility("default")))
 
 typedef uint16_t WCHAR;
 typedef struct { uint32_t d1; uint16_t d2, d3; uint8_t d4[8]; } GUID;
