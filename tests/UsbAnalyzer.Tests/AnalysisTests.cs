@@ -116,12 +116,38 @@ namespace LanmeLio.UsbAnalyzer.Tests {
             Assert.True(hub.HasChildren);
             Assert.Equal(new[] { 1, 1, 1, 1 }, rows.Skip(4).Take(4).Select(r => r.Level));
             Assert.True(rows[7].Last && !rows[6].Last);
-            Assert.Equal(new[] { true }, rows[4].Guides);
+            Assert.Empty(rows[4].Guides);
             Assert.Equal(Badge.UsbC3, rows[8].Badge);
             Assert.Equal(Badge.Internal, rows[9].Badge);
             Assert.Contains(rows[1].Chips, c => c.Key == "USB 3 device on a USB 2 link");
             Assert.Contains(rows[6].Chips, c => c.Key == "Driver problem · code 28");
             Assert.Contains(rows[5].Chips, c => c.Key == "896 mA of 150 mA" && c.Value == Kit.Tone.Warn);
+        }
+
+        [Fact]
+        public void AGuideRunsOnlyWhileTheAncestorInItsColumnHasALaterSibling() {
+            // the controller's only port: a hub; on it a second hub, then a mouse; on the second hub a keyboard
+            var s = new UsbSnapshot();
+            var c = new UsbController { Name = "C" };
+            var top = new UsbConnector { Number = 1, UserVisible = true, Controller = c };
+            c.Connectors.Add(top);
+            s.Controllers.Add(c);
+            var outer = new UsbDev { IsHub = true, Port = top };
+            top.Device = outer;
+            var innerPort = new UsbConnector { Number = 1, UserVisible = true, ParentHub = outer };
+            var inner = new UsbDev { IsHub = true, Port = innerPort };
+            innerPort.Device = inner;
+            var mousePort = new UsbConnector { Number = 2, UserVisible = true, ParentHub = outer };
+            mousePort.Device = new UsbDev { Port = mousePort };
+            outer.Children.AddRange(new[] { innerPort, mousePort });
+            var kbdPort = new UsbConnector { Number = 1, UserVisible = true, ParentHub = inner };
+            kbdPort.Device = new UsbDev { Port = kbdPort };
+            inner.Children.Add(kbdPort);
+            var rows = PortTreeCard.Build(s);
+            Assert.Equal(new[] { 0, 1, 2, 1 }, rows.Skip(1).Select(r => r.Level));
+            Assert.True(rows[1].Last && !rows[2].Last && rows[4].Last);
+            // the keyboard passes the outer hub's column, which goes on to the mouse
+            Assert.Equal(new[] { true }, rows[3].Guides);
         }
 
         [Fact]
