@@ -59,7 +59,7 @@ namespace LanmeLio.UsbAnalyzer {
         public static string PowerIssue(UsbDev d) {
             var k = d.Port;
             if (k == null) return null;
-            if (k.Status == 5 || k.Status == 4) // not enough power, overcurrent
+            if (k.Status == UsbStatusKind.NotEnoughPower || k.Status == UsbStatusKind.Overcurrent)
                 return UsbText.StatusText(k.Status);
             // Only a device on a bus-powered hub is checked against the budget. Devices on a root
             // port (no ParentHub) and self-powered devices never trip this rule.

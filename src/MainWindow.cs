@@ -544,7 +544,7 @@ namespace LanmeLio.UsbAnalyzer {
 
       foreach (UsbConnector k in sum.Failed.Take(2)) {
         Item it = new Item(Tone.Bad, "A device on " + Where(k) + " isn't working", UsbText.StatusText(k.Status) + " Unplug it, wait a few seconds and try another port or cable. If it fails everywhere, the device itself may be faulty.");
-        if (k.Status == UsbStatusKind.Overcurrent || k.Status == UsbStatusKind.PortOvercurrent)
+        if (k.Status == UsbStatusKind.Overcurrent || k.Status == UsbStatusKind.NotEnoughPower)
           it.WithAction("Find a powered USB hub", "\uE7BF", delegate { Open("usb-hub", SiteLinks.P("ports", "4", "usbc", usbc)); });
         items.Add(it);
       }

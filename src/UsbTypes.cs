@@ -17,7 +17,7 @@ namespace LanmeLio.UsbAnalyzer {
     // The connection statuses that a powered hub can cure, as UsbText.StatusText words them.
     internal static class UsbStatusKind {
         public const int Overcurrent = 4;       // DeviceCausedOvercurrent
-        public const int PortOvercurrent = 5;   // DeviceNotEnoughPower
+        public const int NotEnoughPower = 5;    // DeviceNotEnoughPower
     }
 
     // What Analysis.Summarize finds in one snapshot.
