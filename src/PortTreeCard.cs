@@ -350,12 +350,12 @@ namespace LanmeLio.UsbAnalyzer
                         row.HasChildren = true;
                         // Each child level gets a new array, one entry per column it passes, so the
                         // parent's array stays unchanged for its later siblings.
-                        var g2 = new bool[level];
-                        System.Array.Copy(guides, g2, System.Math.Min(guides.Length, level));
+                        var childGuides = new bool[level];
+                        System.Array.Copy(guides, childGuides, System.Math.Min(guides.Length, level));
                         // The guide in this row's elbow column (one left of its badge) continues
                         // past the descendants only while this row has a later sibling.
-                        if (level > 0) g2[level - 1] = !row.Last;
-                        AddLevel(list, children, level + 1, g2);
+                        if (level > 0) childGuides[level - 1] = !row.Last;
+                        AddLevel(list, children, level + 1, childGuides);
                     }
                 }
             }

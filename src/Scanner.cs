@@ -348,7 +348,7 @@ namespace LanmeLio.UsbAnalyzer
             }
             // Root sockets are keyed by the hub link, or by "root" plus the device instance when
             // there is no link. Sockets behind a hub are keyed by that hub's device key.
-            string g2 = parentDev == null ? (hubs[0].Link ?? "root" + hubs[0].DevInst) : parentDev.Key;
+            string keyPrefix = parentDev == null ? (hubs[0].Link ?? "root" + hubs[0].DevInst) : parentDev.Key;
             foreach (int gid in groupOrder)
             {
                 var gp = groups[gid];
@@ -363,11 +363,11 @@ namespace LanmeLio.UsbAnalyzer
                 // A socket counts as visible when any of its ports says it can be connected, or
                 // when connector properties could not be read on any of them.
                 k.UserVisible = gp.Any(p => p.UserConnectable) || !gp.Any(p => p.PropsKnown);
-                var num = gp.FirstOrDefault(p => p.Usb200 || p.Usb110);
+                var usb2Half = gp.FirstOrDefault(p => p.Usb200 || p.Usb110);
                 // The number comes from the USB 2 half when there is one, so a paired socket keeps
                 // the same number and key whichever half holds the device.
-                k.Number = num != null ? num.Number : gp.Min(p => p.Number);
-                k.Key = g2 + "#" + k.Number.ToString(CultureInfo.InvariantCulture);
+                k.Number = usb2Half != null ? usb2Half.Number : gp.Min(p => p.Number);
+                k.Key = keyPrefix + "#" + k.Number.ToString(CultureInfo.InvariantCulture);
 
                 var withDev = gp.Where(p => p.HasDevice).ToList();
                 if (withDev.Count == 0) { result.Add(k); continue; }
@@ -589,9 +589,9 @@ namespace LanmeLio.UsbAnalyzer
                 : all.Contains("uhci") || all.Contains("universal host") ? "UHCI"
                 : all.Contains("ohci") || all.Contains("open host") ? "OHCI" : null;
             c.Kind = kind;
-            bool ph;
+            bool has;
             // A negative problem code is clamped to 0.
-            c.Problem = Math.Max(0, UsbNative.Problem(devInst, out ph));
+            c.Problem = Math.Max(0, UsbNative.Problem(devInst, out has));
 
             string name = friendly.Replace("(R)", "").Replace("(TM)", "").Replace("(tm)", "");
             // These remove a trailing version with "(Microsoft)", a bare "(Microsoft)", and a
