@@ -497,7 +497,6 @@ namespace LanmeLio.UsbAnalyzer {
 
       // Each kind of suggestion is capped (3, 3, 2, 2, 2) to keep the card short.
       foreach (UsbDev d in sum.Slow.Take(3)) {
-        UsbDev dev = d;
         UsbConnector port = d.Port;
         string why = Analysis.SlowReason(d) + " USB 2 tops out around 40 MB/s; USB 3 is several times faster for drives.";
         Item it = new Item(Tone.Warn, "Speed up " + d.Name, why);
@@ -525,13 +524,13 @@ namespace LanmeLio.UsbAnalyzer {
           // Action order: a USB-C cable if the free port is USB-C, a hub if there is no free port
           // or swap but the PC has USB 3, otherwise the speed guide.
           if (any != null && any.TypeC)
-            it.WithAction("Find a USB-C cable", "\uE7BF", delegate { Open("usb-cable", SiteLinks.P("type", "c-to-c", "gbps", Gbps(dev))); });
+            it.WithAction("Find a USB-C cable", "\uE7BF", delegate { Open("usb-cable", SiteLinks.P("type", "c-to-c", "gbps", Gbps(d))); });
           else if (any == null && swap == null && sum.Usb3Ports > 0)
             it.WithAction("Find a USB 3 hub", "\uE7BF", delegate { Open("usb-hub", SiteLinks.P("ports", "4", "usbc", usbc)); });
           else
             it.WithAction("USB speeds guide", "\uE946", delegate { Open("guide", SiteLinks.P("topic", "usb-speeds")); });
         } else {
-          it.WithAction("Find a USB 3 cable", "\uE7BF", delegate { Open("usb-cable", SiteLinks.P("type", Analysis.CableType(dev.Port), "gbps", Gbps(dev))); });
+          it.WithAction("Find a USB 3 cable", "\uE7BF", delegate { Open("usb-cable", SiteLinks.P("type", Analysis.CableType(d.Port), "gbps", Gbps(d))); });
         }
         items.Add(it);
       }
@@ -556,9 +555,8 @@ namespace LanmeLio.UsbAnalyzer {
       }
 
       foreach (UsbDev d in sum.PlusOnSuper.Take(2)) {
-        UsbDev dev = d;
         Item it = new Item(Tone.Info, d.Name + " could run at 10 Gbps", "It runs at 5 Gbps now. On a 10 Gbps port (USB 3.2 Gen 2, often marked SS10) with a 10 Gbps cable it can be up to twice as fast.");
-        it.WithAction("Find a 10 Gbps cable", "\uE7BF", delegate { Open("usb-cable", SiteLinks.P("type", Analysis.CableType(dev.Port), "gbps", "10")); });
+        it.WithAction("Find a 10 Gbps cable", "\uE7BF", delegate { Open("usb-cable", SiteLinks.P("type", Analysis.CableType(d.Port), "gbps", "10")); });
         items.Add(it);
       }
 

@@ -171,7 +171,7 @@ namespace LanmeLio.UsbAnalyzer
                             if (driver != null)
                                 inst = children.FirstOrDefault(c => string.Equals(childDriver[c], driver, StringComparison.OrdinalIgnoreCase));
                             if (inst == 0)
-                                inst = children.FirstOrDefault(c => childAddress[c].HasValue && (int)childAddress[c].Value == i);
+                                inst = children.FirstOrDefault(c => childAddress[c].HasValue && childAddress[c].Value == i);
                             p.DevInst = inst;
                             // The depth limit bounds the recursion. Hubs deeper than this are not
                             // read, and neither are their ports.
@@ -323,13 +323,11 @@ namespace LanmeLio.UsbAnalyzer
                 int ia = ctx.Ports.IndexOf(a);
                 if (ia < 0) continue;
                 // a port already joined to the other half is not joined again
-                bool ga = y.Ports.Any(q => Find(ctx, ctx.Ports.IndexOf(q)) == Find(ctx, ia));
-                if (ga) continue;
+                if (y.Ports.Any(q => Find(ctx, ctx.Ports.IndexOf(q)) == Find(ctx, ia))) continue;
                 var b = y.Ports.FirstOrDefault(pp => pp.Number == a.Number);
                 if (b == null) continue;
                 int ib = ctx.Ports.IndexOf(b);
-                bool gb = x.Ports.Any(o => !ReferenceEquals(o, a) && Find(ctx, ctx.Ports.IndexOf(o)) == Find(ctx, ib));
-                if (gb) continue;
+                if (x.Ports.Any(o => !ReferenceEquals(o, a) && Find(ctx, ctx.Ports.IndexOf(o)) == Find(ctx, ib))) continue;
                 Union(ctx, ia, ib);
             }
         }
@@ -379,10 +377,10 @@ namespace LanmeLio.UsbAnalyzer
                                   .ThenByDescending(p => p.DevInst != 0 ? 1 : 0).First();
                 // A failure status is shown only when the chosen port has no device node.
                 // Otherwise the chosen port's own status is kept.
-                k.Status = !(err != null && fast.DevInst == 0) ? fast.Status : err.Status;
+                k.Status = err != null && fast.DevInst == 0 ? err.Status : fast.Status;
                 k.Device = BuildDevice(fast, k);
                 // a device running SuperSpeedPlus proves the socket
-                if (k.Device.IsSuperSpeed && k.Device.Speed == UsbSpeed.SuperPlus) k.PlusCapable = true;
+                if (k.Device.Speed == UsbSpeed.SuperPlus) k.PlusCapable = true;
 
                 var subHubs = withDev.Where(p => p.ChildHub != null).Select(p => p.ChildHub).ToList();
                 if (k.Device.IsHub)
