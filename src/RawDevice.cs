@@ -9,10 +9,10 @@ namespace LanmeLio.UsbAnalyzer {
         public uint DevInst { get; set; }
         public string Link { get; set; }
         public bool Opened { get; set; }
-        public int PortCount { get; set; }       // NodeInformation.Hub.PortCount
-        public bool BusPowered { get; set; }     // NodeInformation.Hub.IsBusPowered
-        public int HubType { get; set; }         // AdditionalInformation.Hub.Type
-        public bool IsRoot { get; set; }         // Kind.RootHub
+        public int PortCount { get; set; }       // USB_HUB_DESCRIPTOR.bNumberOfPorts
+        public bool BusPowered { get; set; }     // USB_HUB_INFORMATION.HubIsBusPowered
+        public int HubType { get; set; }         // USB_HUB_INFORMATION_EX.HubType
+        public bool IsRoot { get; set; }         // its parent node is not a hub
         public List<RawPort> Ports { get; private set; }
         public RawPort Upstream { get; set; }
         public RawHub() { Ports = new List<RawPort>(); }
@@ -27,45 +27,46 @@ namespace LanmeLio.UsbAnalyzer {
         public RawPort() { Interfaces = new List<byte[]>(); MaxPowerUnits = -1; SpeedRaw = -1; }
         public RawHub Hub { get; set; }
         public int Number { get; set; }
-        public int Group { get; set; }           // ConnectionInformationEx: hub group index
+        public int Group { get; set; }           // the socket it pairs into: its first-read port's index
 
-        // NodeConnectionInformationExV2 — what the port itself can carry.
+        // USB_NODE_CONNECTION_INFORMATION_EX_V2.SupportedUsbProtocols — what the port itself can carry.
         public bool ProtocolsKnown { get; set; }
         public bool Usb110 { get; set; }
         public bool Usb200 { get; set; }
-        public bool Usb300 { get; set; }         // descriptor supports USB 3.x
+        public bool Usb300 { get; set; }         // the port supports USB 3.x
 
-        // NodeConnectionInformationExV2 — what is actually attached.
+        // USB_PORT_CONNECTOR_PROPERTIES, then USB_NODE_CONNECTION_INFORMATION_EX — the
+        // socket, and what is actually attached.
         public bool PropsKnown { get; set; }
         public bool UserConnectable { get; set; }
         public bool TypeC { get; set; }
         public int  CompanionPort { get; set; }
         public string CompanionHubLink { get; set; }
         public int  Status { get; set; }         // NoDeviceConnected / DeviceConnected / DeviceEnumerating / DeviceFailedEnumeration
-        public int  SpeedRaw { get; set; }       // usableUSBDeviceProps speed: 0 low, 1 full, 2 high, 3 super; -1 until read
+        public int  SpeedRaw { get; set; }       // Speed: 0 low, 1 full, 2 high, 3 super; -1 until read
 
-        // Descriptor, read over the port's own control pipe for the port itself
-        // (deviceDescSent = 0). This is what a device really is — its VID is the
-        // maker. It still can't name a product: that needs a string descriptor.
-        public bool IsHub { get; set; }          // deviceIsHub
+        // The device descriptor, from USB_NODE_CONNECTION_INFORMATION_EX. This is what a
+        // device really is — its VID is the maker. It still can't name a product: that
+        // needs a string descriptor.
+        public bool IsHub { get; set; }          // DeviceIsHub
         public ushort BcdUsb { get; set; }
         public ushort Vid { get; set; }
         public ushort Pid { get; set; }
         public byte DeviceClass { get; set; }
         public byte DeviceSubClass { get; set; }
         public byte DeviceProtocol { get; set; }
-        public byte CurrentConfig { get; set; }  // currentConfigValue
+        public byte CurrentConfig { get; set; }  // CurrentConfigurationValue
 
-        // NodeConnectionInformationExV2 — the device's ACTUAL speed capability,
+        // USB_NODE_CONNECTION_INFORMATION_EX_V2.Flags — the device's ACTUAL speed capability,
         // from the same descriptor read. BcdUsb only says the device is USB 3; it
         // cannot say whether it talks at 5 or 10 Gbps — this bit is what separates them.
         public bool V2Known { get; set; }
-        public bool OperatingSuperSpeed     { get; set; }   // operatingAtSuperSpeedOrHigher — running at USB 3.0
-        public bool SuperSpeedCapable       { get; set; }   // superSpeedCapableOrHigher     — device is 5 Gbps-capable
-        public bool OperatingSuperSpeedPlus { get; set; }   // operatingAtSuperSpeedPlusOrHigher
-        public bool SuperSpeedPlusCapable   { get; set; }   // superSpeedPlusCapableOrHigher — device is 10 Gbps-capable
+        public bool OperatingSuperSpeed     { get; set; }   // DeviceIsOperatingAtSuperSpeedOrHigher — running at USB 3.0
+        public bool SuperSpeedCapable       { get; set; }   // DeviceIsSuperSpeedCapableOrHigher     — device is 5 Gbps-capable
+        public bool OperatingSuperSpeedPlus { get; set; }   // DeviceIsOperatingAtSuperSpeedPlusOrHigher
+        public bool SuperSpeedPlusCapable   { get; set; }   // DeviceIsSuperSpeedPlusCapableOrHigher — device is 10 Gbps-capable
 
-        // USB_DESCRIPTOR_REQUEST on the ROOT HUB — the one place the real
+        // USB_DESCRIPTOR_REQUEST through the port's hub — the one place the real
         // configuration descriptor is reachable.
         public bool ConfigKnown { get; set; }
         public int  MaxPowerUnits { get; set; }                 // bMaxPower × 2 mA; -1 until read

@@ -54,7 +54,7 @@ namespace LanmeLio.UsbAnalyzer {
     internal sealed class UsbController {
         public UsbController() { Connectors = new List<UsbConnector>(); }
         public string Name { get; set; }
-        public string Kind { get; set; }             // "xHCI", "EHCI", "OHCI/UHCI", "USB4 router", "USB 3.2"
+        public string Kind { get; set; }             // "xHCI", "EHCI", "UHCI", "OHCI", or null when the name doesn't say
         public int    Problem { get; set; }          // 0 when the controller itself is healthy
         public bool   RootHubFound { get; set; }
         public int    LogicalPorts { get; set; }     // the count the hub reports, kept separate from what we could enumerate
@@ -80,7 +80,7 @@ namespace LanmeLio.UsbAnalyzer {
 
     // One root-hub port. Keyed by location so a rescan can refresh a port in place.
     internal sealed class UsbConnector {
-        public string Key { get; set; }             // LocationInformation / DevInst / A1 / C1 …
+        public string Key { get; set; }             // the hub's link or device key, then "#" and the number
         public int    Number { get; set; }          // the physical number on the silicon
         public bool   Usb3 { get; set; }
         public bool   Usb2 { get; set; }
@@ -131,14 +131,14 @@ namespace LanmeLio.UsbAnalyzer {
         }
     }
 
-    // A device asleep on one of our ports. Layer 2 turns this into a measurement.
+    // A device on one of our ports.
     internal sealed class UsbDev {
         /// <summary>
         /// MaxPowerMa starts at -1 so an unread configuration is never confused with a device
         /// declaring 0 mA.
         /// </summary>
         public UsbDev() { Children = new List<UsbConnector>(); Functions = new List<string>(); MaxPowerMa = -1; Speed = UsbSpeed.Unknown; }
-        public string Key { get; set; }             // stable enough — see UsbCapabilities.Identity
+        public string Key { get; set; }             // stable enough — see Scanner.BuildDevice
         public string Name { get; set; }            // BusReportedDeviceDesc, as the device says of itself
         public string Vendor { get; set; }          // from the VID
         public DevKind Kind { get; set; }
@@ -404,9 +404,8 @@ namespace LanmeLio.UsbAnalyzer {
     }
 
     // --- The tree, as data -------------------------------------------------------
-    // One walk now builds these; the badge column, the counter, the filter, the
-    // zebra and the detail each read the list they need instead of recursing on
-    // their own. A chip carries its own Tone because a chip IS a statement.
+    // One walk (PortTreeCard.Build) builds these; the card measures and paints
+    // the rows from the list instead of recursing on its own. A chip carries its own Tone because a chip IS a statement.
     internal sealed class TreeRow {
         /// <summary>
         /// Guides starts as an empty array, not null, so a top-level row has no guide lines to
