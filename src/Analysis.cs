@@ -268,7 +268,7 @@ namespace LanmeLio.UsbAnalyzer {
             try {
                 var t0 = DateTime.Now;
                 var s = Scanner.Scan();
-                sb.AppendLine("scan ms: " + (DateTime.Now - t0).TotalMilliseconds.ToString("0", System.Globalization.CultureInfo.InvariantCulture));
+                sb.AppendLine("scan ms: " + (DateTime.Now - t0).TotalMilliseconds.ToString("0", CultureInfo.InvariantCulture));
                 sb.AppendLine("hubs not opened: " + s.HubsNotOpened + ", logical ports: " + s.LogicalPorts);
                 sb.AppendLine("ucsi: " + s.UcsiName + " | thunderbolt: " + s.ThunderboltName + " | usb4: " + s.Usb4Name);
                 sb.AppendLine();
@@ -277,7 +277,7 @@ namespace LanmeLio.UsbAnalyzer {
                 // for comp below.
                 int i = 0;
                 foreach (var h in Scanner.LastHubs) {
-                    sb.AppendLine(string.Format(System.Globalization.CultureInfo.InvariantCulture,
+                    sb.AppendLine(string.Format(CultureInfo.InvariantCulture,
                         "hub #{0} root={1} opened={2} type={3} ports={4} busPowered={5} upstream={6}",
                         i++, h.IsRoot, h.Opened, h.HubType, h.PortCount, h.BusPowered,
                         h.Upstream == null ? "-" : "port " + h.Upstream.Number));
@@ -285,7 +285,7 @@ namespace LanmeLio.UsbAnalyzer {
                         // -1 when the port has no companion link or no hub in LastHubs has that
                         // link.
                         int comp = p.CompanionHubLink == null ? -1 : Scanner.LastHubs.FindIndex(x => x.Link == p.CompanionHubLink);
-                        sb.AppendLine(string.Format(System.Globalization.CultureInfo.InvariantCulture,
+                        sb.AppendLine(string.Format(CultureInfo.InvariantCulture,
                             "  port {0,2} grp={1,3} proto={2}{3}{4} user={5} typeC={6} comp={7}@hub{8} status={9} speed={10} v2(op ss={11} ss+={12} cap ss={13} ss+={14}) hub={15} {16:X4}:{17:X4} bcd={18:X4} cls={19:X2} pwr={20} self={21} ifc=[{22}] dev={23}",
                             p.Number, p.Group, p.Usb110 ? "1" : "-", p.Usb200 ? "2" : "-", p.Usb300 ? "3" : "-",
                             p.UserConnectable, p.TypeC, p.CompanionPort, comp, p.Status, p.SpeedRaw,

@@ -1,16 +1,17 @@
+using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
-using Ui = LanmeLio.Kit.Ui;
+using LanmeLio.Kit;
 
 namespace LanmeLio.UsbAnalyzer
 {
     /// <summary>The "Ports & devices" card: a tree of USB ports and devices joined by leads.</summary>
-    internal sealed class PortTreeCard : LanmeLio.Kit.CardBase
+    internal sealed class PortTreeCard : CardBase
     {
         private readonly List<TreeRow> rows = new List<TreeRow>();
 
-        public PortTreeCard(LanmeLio.Kit.Theme t) : base(t) { Title = "Ports & devices"; }
+        public PortTreeCard(Theme t) : base(t) { Title = "Ports & devices"; }
 
         public string EmptyText { get; set; }
 
@@ -31,8 +32,8 @@ namespace LanmeLio.UsbAnalyzer
             return string.IsNullOrEmpty(r.Value) ? 0
                 : Ui.Measure(r.Value, T.BodyBold).Width + T.S(14);
         }
-        private int TitleW(TreeRow r, int width) { return System.Math.Max(T.S(60), width - Pad - TextX(r) - ValueW(r)); }
-        private int WideW(TreeRow r, int width) { return System.Math.Max(T.S(60), width - Pad - TextX(r)); }
+        private int TitleW(TreeRow r, int width) { return Math.Max(T.S(60), width - Pad - TextX(r) - ValueW(r)); }
+        private int WideW(TreeRow r, int width) { return Math.Max(T.S(60), width - Pad - TextX(r)); }
 
         // ----- Measure ----------------------------------------------------------
         private int ChipsHeight(TreeRow r, int w)
@@ -46,7 +47,7 @@ namespace LanmeLio.UsbAnalyzer
             {
                 // A chip wider than the line is capped to the line width. It then sits on its own
                 // line, and PaintRow draws it clipped.
-                int cw = System.Math.Min(Ui.ChipWidth(T, c.Key), w);
+                int cw = Math.Min(Ui.ChipWidth(T, c.Key), w);
                 // The first chip on a line never wraps, so no line is left empty. For example,
                 // with w = 200 and chips 120 and 90 wide, 126 + 90 > 200 gives 2 lines, which is
                 // 2·h + 6.
@@ -78,7 +79,7 @@ namespace LanmeLio.UsbAnalyzer
             if (!string.IsNullOrEmpty(r.Detail)) box += T.S(6) + Ui.WrappedHeight(r.Detail, T.Small, w);
             // Never shorter than the badge plus its top offset, so the badge and the elbow's
             // midpoint stay inside the row. The 11 is the gap below each row.
-            return System.Math.Max(box, T.S(10) + BadgeH) + T.S(11);
+            return Math.Max(box, T.S(10) + BadgeH) + T.S(11);
         }
 
         public override int MeasureHeight(int width)
@@ -97,7 +98,7 @@ namespace LanmeLio.UsbAnalyzer
             int y = Pad + TitleHeight;
             if (rows.Count == 0)
             {
-                Ui.TextFit(g, EmptyText ?? "No USB ports found.", T.Body, LanmeLio.Kit.Palette.Muted,
+                Ui.TextFit(g, EmptyText ?? "No USB ports found.", T.Body, Palette.Muted,
                     Pad, y + T.S(6), Width - Pad * 2);
                 return;
             }
@@ -120,7 +121,7 @@ namespace LanmeLio.UsbAnalyzer
                     // The separator starts at the text column, so it doesn't cut through the
                     // badges or the leads.
                     if (r.Level == 0 && haveDevice)
-                        using (var pen = new Pen(LanmeLio.Kit.Palette.Track, 1f))
+                        using (var pen = new Pen(Palette.Track, 1f))
                             g.DrawLine(pen, TextX(r), y, Width - Pad, y);
                     PaintRow(g, r, y, h);
                     haveDevice = true;
@@ -138,13 +139,13 @@ namespace LanmeLio.UsbAnalyzer
             // If the note would squeeze the title below 120, the note is dropped and the title
             // gets the full width.
             if (titleW < T.S(120)) { titleW = Width - Pad * 2; noteW = 0; }
-            Ui.TextFit(g, title, T.Label, LanmeLio.Kit.Palette.Muted, Pad, y + T.S(1), titleW);
-            if (noteW > 0) Ui.TextAt(g, r.Note, T.Small, LanmeLio.Kit.Palette.Faint, Width - Pad - noteW, y);
+            Ui.TextFit(g, title, T.Label, Palette.Muted, Pad, y + T.S(1), titleW);
+            if (noteW > 0) Ui.TextAt(g, r.Note, T.Small, Palette.Faint, Width - Pad - noteW, y);
             y += Ui.Measure("A", T.Label).Height + T.S(8);
             if (!string.IsNullOrEmpty(r.Detail))
             {
                 int h = Ui.WrappedHeight(r.Detail, T.Small, Width - Pad * 2);
-                Ui.Wrapped(g, r.Detail, T.Small, LanmeLio.Kit.Palette.Muted,
+                Ui.Wrapped(g, r.Detail, T.Small, Palette.Muted,
                     new Rectangle(Pad, y - T.S(2), Width - Pad * 2, h));
             }
         }
@@ -155,7 +156,7 @@ namespace LanmeLio.UsbAnalyzer
             var b = new RectangleF(x0, y + T.F(11), BadgeW, BadgeH);
             float mid = b.Top + b.Height / 2f;
 
-            using (var leads = new Pen(LanmeLio.Kit.Palette.Border, System.Math.Max(1f, T.F(1.2))))
+            using (var leads = new Pen(Palette.Border, Math.Max(1f, T.F(1.2))))
             {
                 if (r.Level > 0)
                 {
@@ -188,13 +189,13 @@ namespace LanmeLio.UsbAnalyzer
             int ty = y + T.S(10);
 
             Ui.TextFit(g, r.Title, r.Kind == RowKind.Free ? T.Body : T.BodyBold,
-                r.Kind == RowKind.Free ? LanmeLio.Kit.Palette.Muted : LanmeLio.Kit.Palette.Text, tx0, ty, tw);
+                r.Kind == RowKind.Free ? Palette.Muted : Palette.Text, tx0, ty, tw);
             if (!string.IsNullOrEmpty(r.Value))
             {
                 var sz = Ui.Measure(r.Value, T.BodyBold);
                 // Neutral and Info values use plain text colour. Only other tones tint the speed.
-                var col = r.ValueTone == LanmeLio.Kit.Tone.Neutral || r.ValueTone == LanmeLio.Kit.Tone.Info
-                    ? LanmeLio.Kit.Palette.Text : LanmeLio.Kit.Palette.Ink(r.ValueTone);
+                var col = r.ValueTone == Tone.Neutral || r.ValueTone == Tone.Info
+                    ? Palette.Text : Palette.Ink(r.ValueTone);
                 Ui.TextAt(g, r.Value, T.BodyBold, col, Width - Pad - sz.Width, ty);
             }
             ty += Ui.Measure("Ag", T.BodyBold).Height;
@@ -202,7 +203,7 @@ namespace LanmeLio.UsbAnalyzer
             {
                 ty += T.S(1);
                 int h2 = Ui.WrappedHeight(r.Sub, T.Small, tw);
-                Ui.Wrapped(g, r.Sub, T.Small, LanmeLio.Kit.Palette.Muted, new Rectangle(tx0, ty, tw, h2));
+                Ui.Wrapped(g, r.Sub, T.Small, Palette.Muted, new Rectangle(tx0, ty, tw, h2));
                 ty += h2;
             }
             if (r.Chips.Count > 0)
@@ -211,7 +212,7 @@ namespace LanmeLio.UsbAnalyzer
                 int cx = 0, ch = Ui.ChipHeight(T);
                 foreach (var c in r.Chips)
                 {
-                    int need = Ui.ChipWidth(T, c.Key), cw = System.Math.Min(need, ww);
+                    int need = Ui.ChipWidth(T, c.Key), cw = Math.Min(need, ww);
                     if (cx > 0 && cx + cw > ww) { cx = 0; ty += ch + T.S(6); }
                     // Only chips capped to the line width take the clipped path. The rest draw at
                     // their natural size.
@@ -225,8 +226,8 @@ namespace LanmeLio.UsbAnalyzer
             {
                 ty += T.S(6);
                 int h2 = Ui.WrappedHeight(r.Detail, T.Small, ww);
-                var col = r.DetailTone == LanmeLio.Kit.Tone.Neutral ? LanmeLio.Kit.Palette.Muted
-                    : LanmeLio.Kit.Palette.Ink(r.DetailTone);
+                var col = r.DetailTone == Tone.Neutral ? Palette.Muted
+                    : Palette.Ink(r.DetailTone);
                 Ui.Wrapped(g, r.Detail, T.Small, col, new Rectangle(tx0, ty, ww, h2));
             }
         }
@@ -234,11 +235,11 @@ namespace LanmeLio.UsbAnalyzer
         /// <summary>
         /// Draws a chip narrower than its text, clipping the text to the given width.
         /// </summary>
-        private void DrawClippedChip(Graphics g, string text, LanmeLio.Kit.Tone tone, int x, int y, int w)
+        private void DrawClippedChip(Graphics g, string text, Tone tone, int x, int y, int w)
         {
             var rc = new RectangleF(x, y, w, Ui.ChipHeight(T));
-            Ui.Fill(g, LanmeLio.Kit.Palette.Soft(tone), rc, rc.Height / 2f);
-            Ui.TextFit(g, text, T.SmallBold, LanmeLio.Kit.Palette.Ink(tone), x + T.S(8), y + T.S(3), w - T.S(16));
+            Ui.Fill(g, Palette.Soft(tone), rc, rc.Height / 2f);
+            Ui.TextFit(g, text, T.SmallBold, Palette.Ink(tone), x + T.S(8), y + T.S(3), w - T.S(16));
         }
 
         private static readonly Color Usb2Color = Color.FromArgb(0x47, 0x55, 0x69);
@@ -248,9 +249,9 @@ namespace LanmeLio.UsbAnalyzer
             if (b == Badge.Internal)
             {
                 var rc = new RectangleF(r.X + r.Width / 2 - T.F(11), r.Y + r.Height / 2 - T.F(11), T.F(22), T.F(22));
-                Ui.Fill(g, LanmeLio.Kit.Palette.GreySoft, rc, T.F(5));
-                Ui.Stroke(g, LanmeLio.Kit.Palette.Faint, System.Math.Max(1f, T.F(1.3)), new RectangleF(rc.X + T.F(5), rc.Y + T.F(5), rc.Width - T.F(10), rc.Height - T.F(10)), T.F(2));
-                using (var teeth = new Pen(LanmeLio.Kit.Palette.Faint, System.Math.Max(1f, T.F(1.2))))
+                Ui.Fill(g, Palette.GreySoft, rc, T.F(5));
+                Ui.Stroke(g, Palette.Faint, Math.Max(1f, T.F(1.3)), new RectangleF(rc.X + T.F(5), rc.Y + T.F(5), rc.Width - T.F(10), rc.Height - T.F(10)), T.F(2));
+                using (var teeth = new Pen(Palette.Faint, Math.Max(1f, T.F(1.2))))
                     for (int i = 0; i < 3; i++)
                     {
                         float x = rc.X + T.F(7.5f) + i * T.F(3.5f);
@@ -260,15 +261,15 @@ namespace LanmeLio.UsbAnalyzer
                 return;
             }
             bool c3 = b == Badge.UsbC3 || b == Badge.UsbA3;
-            Color body = c3 ? LanmeLio.Kit.Palette.Sky : Usb2Color;
+            Color body = c3 ? Palette.Sky : Usb2Color;
             // Free ports get a badge body lightened 45% toward white.
-            if (hollow) body = LanmeLio.Kit.Palette.Blend(body, Color.White, 0.45);
-            Color outline = hollow ? LanmeLio.Kit.Palette.Border : LanmeLio.Kit.Palette.Faint;
-            float w = System.Math.Max(1.2f, T.F(1.6));
+            if (hollow) body = Palette.Blend(body, Color.White, 0.45);
+            Color outline = hollow ? Palette.Border : Palette.Faint;
+            float w = Math.Max(1.2f, T.F(1.6));
             if (b == Badge.UsbC2 || b == Badge.UsbC3)
             {
                 var rc = new RectangleF(r.X + T.F(3), r.Y + T.F(5.5f), r.Width - T.F(6), r.Height - T.F(11));
-                Ui.Fill(g, hollow ? LanmeLio.Kit.Palette.Card : LanmeLio.Kit.Palette.GreySoft, rc, rc.Height / 2);
+                Ui.Fill(g, hollow ? Palette.Card : Palette.GreySoft, rc, rc.Height / 2);
                 Ui.Stroke(g, outline, w, rc, rc.Height / 2);
                 var inner = new RectangleF(rc.X + T.F(6), rc.Y + rc.Height / 2 - T.F(1.6f), rc.Width - T.F(12), T.F(3.2f));
                 Ui.Fill(g, body, inner, T.F(1.6f));
@@ -276,7 +277,7 @@ namespace LanmeLio.UsbAnalyzer
             else
             {
                 var rc = new RectangleF(r.X + T.F(3), r.Y + T.F(3.5f), r.Width - T.F(6), r.Height - T.F(7));
-                Ui.Fill(g, hollow ? LanmeLio.Kit.Palette.Card : LanmeLio.Kit.Palette.GreySoft, rc, T.F(3));
+                Ui.Fill(g, hollow ? Palette.Card : Palette.GreySoft, rc, T.F(3));
                 Ui.Stroke(g, outline, w, rc, T.F(3));
                 var slot = new RectangleF(rc.X + T.F(4), rc.Y + T.F(3), rc.Width - T.F(8), rc.Height * 0.38f);
                 Ui.Fill(g, body, slot, T.F(1.5f));
@@ -351,7 +352,7 @@ namespace LanmeLio.UsbAnalyzer
                         // Each child level gets a new array, one entry per column it passes, so the
                         // parent's array stays unchanged for its later siblings.
                         var childGuides = new bool[level];
-                        System.Array.Copy(guides, childGuides, System.Math.Min(guides.Length, level));
+                        Array.Copy(guides, childGuides, Math.Min(guides.Length, level));
                         // The guide in this row's elbow column (one left of its badge) continues
                         // past the descendants only while this row has a later sibling.
                         if (level > 0) childGuides[level - 1] = !row.Last;
@@ -410,9 +411,9 @@ namespace LanmeLio.UsbAnalyzer
             {
                 row.Title = "Device not recognized";
                 row.Sub = string.Join(" · ", sub);
-                row.Chip("Not working", LanmeLio.Kit.Tone.Bad);
+                row.Chip("Not working", Tone.Bad);
                 row.Detail = UsbText.StatusText(k.Status);
-                row.DetailTone = LanmeLio.Kit.Tone.Bad;
+                row.DetailTone = Tone.Bad;
                 return row;
             }
 
@@ -421,28 +422,28 @@ namespace LanmeLio.UsbAnalyzer
             row.Title = d.IsHub ? d.Name + " · " + Analysis.Plural(d.HubPorts, "port", "ports") : d.Name;
             row.Sub = string.Join(" · ", sub);
             row.Value = UsbText.SpeedValue(d.Speed);
-            row.Chip(UsbText.KindText(d.Kind), LanmeLio.Kit.Tone.Neutral);
+            row.Chip(UsbText.KindText(d.Kind), Tone.Neutral);
 
             var notes = new List<string>();
-            LanmeLio.Kit.Tone worst = LanmeLio.Kit.Tone.Neutral;
+            Tone worst = Tone.Neutral;
             // Only one speed chip is shown. A slow link wins over a 10-on-5 Gbps link, which wins
             // over the plain speed.
             if (d.SlowLink)
             {
-                row.Chip("USB 3 device on a USB 2 link", LanmeLio.Kit.Tone.Warn);
-                row.ValueTone = LanmeLio.Kit.Tone.Warn;
+                row.Chip("USB 3 device on a USB 2 link", Tone.Warn);
+                row.ValueTone = Tone.Warn;
                 notes.Add(Analysis.SlowReason(d));
-                worst = LanmeLio.Kit.Tone.Warn;
+                worst = Tone.Warn;
             }
             else if (d.PlusOnSuper)
             {
-                row.Chip("10 Gbps device on a 5 Gbps link", LanmeLio.Kit.Tone.Info);
+                row.Chip("10 Gbps device on a 5 Gbps link", Tone.Info);
                 notes.Add("A 10 Gbps port (USB 3.2 Gen 2) and cable would make it up to twice as fast.");
             }
             else if (d.Speed != UsbSpeed.Unknown)
-                row.Chip(UsbText.SpeedName(d.Speed), d.IsSuperSpeed ? LanmeLio.Kit.Tone.Info : LanmeLio.Kit.Tone.Neutral);
+                row.Chip(UsbText.SpeedName(d.Speed), d.IsSuperSpeed ? Tone.Info : Tone.Neutral);
 
-            if (d.IsHub) row.Chip(d.HubBusPowered ? "Bus-powered" : "Self-powered", LanmeLio.Kit.Tone.Neutral);
+            if (d.IsHub) row.Chip(d.HubBusPowered ? "Bus-powered" : "Self-powered", Tone.Neutral);
 
             string issue = Analysis.PowerIssue(d);
             // A negative MaxPowerMa means no power chip. A self-powered device drawing 100 mA or
@@ -451,26 +452,26 @@ namespace LanmeLio.UsbAnalyzer
             {
                 string power = d.SelfPowered && d.MaxPowerMa <= 100 ? "Self-powered"
                     : UsbText.Ma(d.MaxPowerMa) + " of " + UsbText.Ma(k.BudgetMa(d.Speed));
-                row.Chip(power, issue != null ? LanmeLio.Kit.Tone.Warn : LanmeLio.Kit.Tone.Neutral);
+                row.Chip(power, issue != null ? Tone.Warn : Tone.Neutral);
             }
             // A power issue raises the tone to Warn only from Neutral. It never lowers Bad.
-            if (issue != null) { notes.Add(issue); if (worst == LanmeLio.Kit.Tone.Neutral) worst = LanmeLio.Kit.Tone.Warn; }
+            if (issue != null) { notes.Add(issue); if (worst == Tone.Neutral) worst = Tone.Warn; }
 
             // A driver problem code takes precedence over a failing connector status. The status
             // text is added only when no power note already explains the row.
             if (d.Problem > 0)
             {
-                row.Chip("Driver problem · code " + d.Problem, LanmeLio.Kit.Tone.Bad);
+                row.Chip("Driver problem · code " + d.Problem, Tone.Bad);
                 notes.Add(UsbText.ProblemText(d.Problem) + (d.ProblemPart != null ? " (" + d.ProblemPart + ")" : ""));
-                worst = LanmeLio.Kit.Tone.Bad;
+                worst = Tone.Bad;
             }
             else if (UsbText.IsFailureStatus(k.Status))
             {
-                row.Chip("Not working", LanmeLio.Kit.Tone.Bad);
+                row.Chip("Not working", Tone.Bad);
                 if (issue == null) notes.Add(UsbText.StatusText(k.Status));
-                worst = LanmeLio.Kit.Tone.Bad;
+                worst = Tone.Bad;
             }
-            else row.Chip("Driver OK", LanmeLio.Kit.Tone.Good);
+            else row.Chip("Driver OK", Tone.Good);
 
             // The notes are joined into one paragraph, and the row uses the worst tone collected.
             row.Detail = notes.Count > 0 ? string.Join(" ", notes) : null;

@@ -1,5 +1,6 @@
 using System;
 using System.Windows.Forms;
+using LanmeLio.Kit;
 
 namespace LanmeLio.UsbAnalyzer
 {
@@ -8,13 +9,13 @@ namespace LanmeLio.UsbAnalyzer
         [STAThread]
         private static int Main(string[] args)
         {
-            LanmeLio.Kit.AppInfo.Init("LanmeLio USB Analyzer", "usb", "1.0");
-            string dump = LanmeLio.Kit.KitProgram.Option(args, "--dump");
+            AppInfo.Init("LanmeLio USB Analyzer", "usb", "1.0");
+            string dump = KitProgram.Option(args, "--dump");
             // With --dump, the program writes diagnostics and exits with Dump's result, and no
             // window opens.
             if (dump != null) return Diagnostics.Dump(dump);
-            return LanmeLio.Kit.KitProgram.Run(args, a =>
-                new MainWindow(LanmeLio.Kit.KitProgram.HasFlag(a, "--demo")));
+            return KitProgram.Run(args, a =>
+                new MainWindow(KitProgram.HasFlag(a, "--demo")));
         }
     }
 }
