@@ -405,7 +405,8 @@ namespace LanmeLio.UsbAnalyzer {
 
     // --- The tree, as data -------------------------------------------------------
     // One walk (PortTreeCard.Build) builds these; the card measures and paints
-    // the rows from the list instead of recursing on its own. A chip carries its own Tone because a chip IS a statement.
+    // the rows from the list instead of recursing on its own. A chip carries its
+    // own Tone because a chip IS a statement.
     internal sealed class TreeRow {
         /// <summary>
         /// Guides starts as an empty array, not null, so a top-level row has no guide lines to
